@@ -168,7 +168,7 @@ namespace Tiff2PDFConverter
 			try
 			{
 				PdfWriter writer = PdfWriter.GetInstance(document, new FileStream(pdfFileName, FileMode.Create)); 
-				writer.PDFXConformance = PdfWriter.PDFA1A;
+				writer.PdfxConformance = PdfWriter.PDFA1A;
 				System.Console.WriteLine("File '" + pdfFileName + "' created.");
 
 				document.Open();
@@ -183,26 +183,26 @@ namespace Tiff2PDFConverter
 				}
 
 				//	create the output intent for version PDF/A
-				PdfDictionary intent = new PdfDictionary(PdfName.OUTPUTINTENT);
-				intent.Put(PdfName.OUTPUTCONDITIONIDENTIFIER, new PdfString("sRGB IEC61966-2.1"));
-				intent.Put(PdfName.INFO, new PdfString("sRGB IEC61966-2.1"));
+				PdfDictionary intent = new PdfDictionary(PdfName.Outputintent);
+				intent.Put(PdfName.Outputconditionidentifier, new PdfString("sRGB IEC61966-2.1"));
+				intent.Put(PdfName.Info, new PdfString("sRGB IEC61966-2.1"));
 				PdfDictionary mark = new PdfDictionary();
-				mark.Put(PdfName.MARKED, new PdfBoolean(true));
-				intent.Put(PdfName.S, PdfName.GTS_PDFA1);
-				ICC_Profile icc = ICC_Profile.GetInstance(getFileInManifest(RGBProfileName));
+				mark.Put(PdfName.Marked, new PdfBoolean(true));
+				intent.Put(PdfName.S, PdfName.GtsPdfa1);
+				IccProfile icc = IccProfile.GetInstance(getFileInManifest(RGBProfileName));
 
-				PdfICCBased      dest = new PdfICCBased(icc);
-				dest.Remove(PdfName.ALTERNATE);
-				intent.Put(PdfName.DESTOUTPUTPROFILE, writer.AddToBody(dest).IndirectReference);
-				writer.ExtraCatalog.Put(PdfName.OUTPUTINTENTS, new PdfArray(intent));
+				PdfIccBased      dest = new PdfIccBased(icc);
+				dest.Remove(PdfName.Alternate);
+				intent.Put(PdfName.Destoutputprofile, writer.AddToBody(dest).IndirectReference);
+				writer.ExtraCatalog.Put(PdfName.Outputintents, new PdfArray(intent));
 
 				PdfDictionary      struc = new PdfDictionary();
-				struc.Put(PdfName.TYPE, PdfName.STRUCTTREEROOT);
-				writer.ExtraCatalog.Put(PdfName.STRUCTTREEROOT, struc);
-				writer.ExtraCatalog.Put(PdfName.MARKINFO, mark);
-				writer.Info.Remove(PdfName.CREATIONDATE);
-				writer.Info.Remove(PdfName.MODDATE);
-				writer.Info.Put(PdfName.PRODUCER, new PdfString(producer));
+				struc.Put(PdfName.TYPE, PdfName.Structtreeroot);
+				writer.ExtraCatalog.Put(PdfName.Structtreeroot, struc);
+				writer.ExtraCatalog.Put(PdfName.Markinfo, mark);
+				writer.Info.Remove(PdfName.Creationdate);
+				writer.Info.Remove(PdfName.Moddate);
+				writer.Info.Put(PdfName.Producer, new PdfString(producer));
 				writer.CreateXmpMetadata();
 
 				System.Console.WriteLine("PDF header added.");
