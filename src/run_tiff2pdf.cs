@@ -175,7 +175,7 @@ namespace Tiff2PDFConverter
 
 				foreach (string tiffFile in TiffFiles)
 				{
-					iTextSharp.text.Image img = iTextSharp.text.Image.GetInstance(tiffFile);
+					iTextSharp.text.Image img = iTextSharp.text.Image.GetInstance(Path.GetFullPath(tiffFile));
 					img.ScaleToFit((document.PageSize.Width - 10), (document.PageSize.Height - 10));
 					document.Add(img);
 					document.NewPage();

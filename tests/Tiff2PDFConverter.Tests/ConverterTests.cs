@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
+using iTextSharp.text.pdf;
 using Xunit;
 
 namespace Tiff2PDFConverter.Tests
@@ -51,6 +53,48 @@ namespace Tiff2PDFConverter.Tests
 			Assert.Equal(error, result.stderr.Trim());
 			Assert.Contains("usage:", result.stdout);
 			Assert.False(File.Exists(Path.Combine(folder, "out.pdf")));
+		}
+
+		[Fact]
+		public void TiffsOnCommandLineBecomeOnePdfA()
+		{
+			var result = run("-pout.pdf", "page1.tif", "page2.tif");
+			Assert.Equal(0, result.exitCode);
+			Assert.Equal("", result.stderr);
+
+			PdfReader reader = new PdfReader(Path.Combine(folder, "out.pdf"));
+			Assert.Equal(2, reader.NumberOfPages);
+			PdfDictionary intent = ((PdfArray)reader.Catalog.GetDirectObject(PdfName.Outputintents)).GetAsDict(0);
+			Assert.Equal(PdfName.GtsPdfa1, intent.GetDirectObject(PdfName.S));
+			Assert.NotNull(intent.GetDirectObject(PdfName.Destoutputprofile));
+			string xmp = Encoding.UTF8.GetString(reader.Metadata);
+			Assert.Contains("<pdfaid:part>1</pdfaid:part>", xmp);
+			Assert.Contains("<pdfaid:conformance>A</pdfaid:conformance>", xmp);
+			Assert.Equal("Fabrikam Tiff To PDF/A Converter", reader.Info["Producer"]);
+			reader.Close();
+		}
+
+		[Fact]
+		public void ConfigFileNamesJoinCommandLine()
+		{
+			File.WriteAllText(Path.Combine(folder, "config.txt"), "  page1.tif  \n\npage2.tif\n");
+			var result = run("-pout.pdf", "-cconfig.txt", "page2.tif");
+			Assert.Equal(0, result.exitCode);
+
+			PdfReader reader = new PdfReader(Path.Combine(folder, "out.pdf"));
+			Assert.Equal(3, reader.NumberOfPages);
+			reader.Close();
+		}
+
+		[Theory]
+		[InlineData(252, "-pout.pdf", "-cmissing.txt")]
+		[InlineData(254, "-pout.pdf", "missing.tif")]
+		[InlineData(253, "-pout.pdf", "16bit.tif")]
+		public void FailureGivesItsExitCode(int exitCode, params string[] args)
+		{
+			var result = run(args);
+			Assert.Equal(exitCode, result.exitCode);
+			Assert.StartsWith("Error: ", result.stderr);
 		}
 	}
 }
