@@ -41,7 +41,7 @@ namespace Tiff2PDFConverter
 				if (arg.StartsWith(PDFFILE))
 				{
 					pdfFileName = arg.Substring(PDFFILE.Length);
-					if ((pdfFileName == null || pdfFileName == String.Empty))
+					if (pdfFileName == null || pdfFileName == String.Empty)
 					{
 						outputExit("PDF file name is not specified.");
 						usage();
@@ -51,7 +51,7 @@ namespace Tiff2PDFConverter
 				else if (arg.StartsWith(configFILE))
 				{
 					configFileName = arg.Substring(configFILE.Length);
-					if ((configFileName == null || configFileName == String.Empty))
+					if (configFileName == null || configFileName == String.Empty)
 					{
 						outputExit("config file name is not specified.");
 						usage();
